@@ -461,8 +461,7 @@ namespace PriroDex.PublicInstaller
             Panel summary = Wrap(Stack(980,
                 Paragraph("Bitte pruefe die Angaben. Mit „Installieren“ wird die ausgewaehlte Aktion mit signiertem Programmpaket ausgefuehrt.", 78),
                 data));
-            // The summary text is produced from the current selection when Next is pressed on this
-            // page.
+            // The summary text is produced from the current selection when the page is entered.
             summary.Tag = new Func<bool>(() => { data.Text = SummaryText(); return true; });
             return Page("Bereit", summary);
         }
@@ -518,6 +517,7 @@ namespace PriroDex.PublicInstaller
             // Entering the install-mode page re-inspects the folder. The cell chosen on page 5
             // changes which actions and texts are offered.
             if (page == 6) RefreshExistingInstallState();
+            if (page == pages.Count - 3 && pages[page].Tag is Func<bool> fillSummary) fillSummary();
             ShowPage();
         }
 
@@ -1009,7 +1009,7 @@ namespace PriroDex.PublicInstaller
         /// Prefers the app host and falls back to the older GUI executable. It returns an empty
         /// string when neither exists.
         /// </summary>
-        private static string ResolveStartTarget(string programPath)
+        internal static string ResolveStartTarget(string programPath)
         {
             string appHost = Path.Combine(programPath, "apphost", "PriroDex.AppHost.exe");
             if (File.Exists(appHost)) return appHost;

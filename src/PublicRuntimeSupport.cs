@@ -24,6 +24,7 @@ namespace PriroDex.PublicInstaller
 
         public static void ConfigureNetwork()
         {
+            System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
         }
 
         // Synchronously post JSON to the API via HttpClient.

@@ -79,7 +79,7 @@ namespace PriroDex.PublicInstaller
         /// Never throws. Every outcome becomes an InstallerUiResponse and every attempt is logged
         /// under the given step name.
         /// </summary>
-        private static InstallerUiResponse Send(string method, string baseUrl, string endpoint, object body, string step)
+        internal static InstallerUiResponse Send(string method, string baseUrl, string endpoint, object requestBody, string step)
         {
             string requestId = InstallerDiagnostics.NewRequestId();
             Uri url = null;
@@ -87,7 +87,7 @@ namespace PriroDex.PublicInstaller
             try
             {
                 // A blank base URL falls back to the default API host.
-                string apiBase = String.IsNullOrWhiteSpace(baseUrl) ? "https://api.packagehub.example" : baseUrl;
+                string apiBase = String.IsNullOrWhiteSpace(baseUrl) ? "https://api.habitat-network.example" : baseUrl;
                 Uri baseUri;
                 // The base gets exactly one trailing slash and the endpoint loses its leading one.
                 // Without that, the Uri combine would drop the last path segment of the base.
@@ -99,7 +99,7 @@ namespace PriroDex.PublicInstaller
                 // The scheme and host are checked after combining. A caller-supplied base URL for
                 // any other host is rejected, not just a malformed one.
                 if (!String.Equals(url.Scheme, "https", StringComparison.OrdinalIgnoreCase)
-                    || !String.Equals(url.Host, "api.packagehub.example", StringComparison.OrdinalIgnoreCase))
+                    || !String.Equals(url.Host, "api.habitat-network.example", StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException("Ungültiger API-Endpunkt.");
                 }
@@ -113,7 +113,7 @@ namespace PriroDex.PublicInstaller
                 req.Timeout = 30000;
                 req.ReadWriteTimeout = 30000;
                 req.Headers["X-Request-ID"] = requestId;
-                byte[] payload = Encoding.UTF8.GetBytes(PublicJson.Serialize(body));
+                byte[] payload = Encoding.UTF8.GetBytes(PublicJson.Serialize(requestBody));
                 // ContentLength must be set before GetRequestStream, otherwise the request cannot
                 // send this fixed-size body.
                 req.ContentLength = payload.Length;
@@ -175,6 +175,115 @@ namespace PriroDex.PublicInstaller
                 return InstallerUiResponse.Failure(step, ex.Message, "client-error", false, requestId, "", InstallerDiagnostics.LogPath);
             }
         }
+    }
+
+    internal static class ServerRegistrationClient
+    {
+        public static InstallerUiResponse CreateAccount(string baseUrl, string email, string username, string country, string ageGroup, string password)
+        {
+            return AccountRecoveryClient.Send("POST", baseUrl, "/v1/installer/account/register.php", new Dictionary<string, object>{{"email",email},{"username",username},{"country",country},{"ageGroup",ageGroup},{"password",password}}, "account-register");
+        }
+
+        public static InstallerUiResponse CheckConfirmation(string baseUrl, string email, string code)
+        {
+            return AccountRecoveryClient.Send("POST", baseUrl, "/v1/installer/account/confirm.php", new Dictionary<string, object>{{"email",email},{"code",code}}, "account-confirm");
+        }
+
+        public static InstallerUiResponse Login(string baseUrl, string email, string password)
+        {
+            return AccountRecoveryClient.Send("POST", baseUrl, "/v1/installer/account/login.php", new Dictionary<string, object>{{"email",email},{"password",password}}, "account-login");
+        }
+
+        public static InstallerUiResponse ResendConfirmation(string baseUrl, string email, string password)
+        {
+            return AccountRecoveryClient.Send("POST", baseUrl, "/v1/installer/account/resend-confirmation.php", new Dictionary<string, object>{{"email",email},{"password",password}}, "account-resend-confirmation");
+        }
+    }
+
+    internal sealed class InstallerUiResponse
+    {
+        public bool Ok { get; private set; }
+        public string Step { get; private set; }
+        public Dictionary<string, object> Data { get; private set; }
+        public InstallerUiError Error { get; private set; }
+
+        public static InstallerUiResponse Success(string step, Dictionary<string, object> data)
+        {
+            return new InstallerUiResponse { Ok = true, Step = step, Data = data };
+        }
+
+        public static InstallerUiResponse Failure(string step, string message, string code, bool retryable, string requestId, string serverErrorId, string logPath)
+        {
+            return new InstallerUiResponse { Ok = false, Step = step, Error = new InstallerUiError { Message = message, Code = code, Retryable = retryable, RequestId = requestId, ServerErrorId = serverErrorId, LogPath = logPath } };
+        }
+    }
+
+    internal sealed class InstallerUiError
+    {
+        public string Message { get; set; }
+        public string Code { get; set; }
+        public bool Retryable { get; set; }
+        public string RequestId { get; set; }
+        public string ServerErrorId { get; set; }
+        public string LogPath { get; set; }
+    }
+
+    /// <summary>
+    /// The installer's log under the temp folder, one JSON record a line. Values of keys that name a
+    /// token or a password are written as removed.
+    /// </summary>
+    internal static class InstallerDiagnostics
+    {
+        private static readonly object Gate = new object();
+        public static readonly string LogPath = Path.Combine(Path.GetTempPath(), "PriroDex-PublicInstaller.log");
+
+        public static string NewRequestId()
+        {
+            return Guid.NewGuid().ToString("N");
+        }
+
+        public static void LogServerCall(string step, Uri url, int statusCode, string requestId, Dictionary<string, object> body, string code)
+        {
+            Write(new Dictionary<string, object> { { "kind", "server-call" }, { "step", step }, { "url", url == null ? "" : url.ToString() }, { "status", statusCode }, { "requestId", requestId }, { "code", code ?? "" }, { "body", Redact(body) } });
+        }
+
+        public static void Write(object record)
+        {
+            string line = DateTime.UtcNow.ToString("o") + " " + PublicJson.Serialize(record) + Environment.NewLine;
+            // Logging never breaks the step it describes.
+            try { lock (Gate) File.AppendAllText(LogPath, line, PublicRuntimeSupport.Utf8NoBom); } catch { }
+        }
+
+        private static object Redact(object value)
+        {
+            var map = value as IDictionary<string, object>;
+            if (map != null)
+            {
+                var copy = new Dictionary<string, object>();
+                foreach (var entry in map)
+                {
+                    string key = entry.Key.ToLowerInvariant();
+                    copy[entry.Key] = key.Contains("token") || key.Contains("password") ? "[entfernt]" : Redact(entry.Value);
+                }
+                return copy;
+            }
+            var list = value as System.Collections.IEnumerable;
+            if (list != null && !(value is string)) return list.Cast<object>().Select(Redact).ToList();
+            return value;
+        }
+    }
+
+    /// <summary>
+    /// What the server registration gave this install, handed from the package check to the steps
+    /// behind it.
+    /// </summary>
+    internal sealed class RegisteredInstallationPlan
+    {
+        public InstallerRegistrationResult Registration { get; set; }
+        public InstallerManifest Manifest { get; set; }
+        public ExistingInstallationInfo Installed { get; set; }
+        public string InstallationId { get; set; }
+        public string DeviceId { get; set; }
     }
 
     internal static class PayloadSigningPublicKey
