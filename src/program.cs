@@ -281,7 +281,6 @@ namespace PriroDex.PublicInstaller
     {
         public InstallerRegistrationResult Registration { get; set; }
         public InstallerManifest Manifest { get; set; }
-        public ExistingInstallationInfo Installed { get; set; }
         public string InstallationId { get; set; }
         public string DeviceId { get; set; }
     }
