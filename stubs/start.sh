@@ -9,7 +9,7 @@ hosts="api.habitat-network.example api.prirodex.example download.packagehub.exam
 mkdir -p "$state"
 
 if [ ! -f "$state/server.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PriroDex Stub CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PriroDex Stub CA $(openssl rand -hex 4)" \
     -keyout "$state/ca.key" -out "$state/ca.crt" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=api.prirodex.example" \
     -keyout "$state/server.key" -out "$state/server.csr" 2>/dev/null
