@@ -543,7 +543,7 @@ namespace PriroDex.PublicInstaller
             return normalized;
         }
 
-        private static string ToHex(byte[] bytes)
+        internal static string ToHex(byte[] bytes)
         {
             var builder = new StringBuilder(bytes.Length * 2);
             // Lowercase two-digit hex per byte, matching the normalized form used in the
