@@ -222,7 +222,7 @@ namespace PriroDex.PublicInstaller
 
         private Control ExistingInstallMode()
         {
-            existingPath = new TextBox { Width = 500, Text = selection.RootPath };
+            existingPath = new TextBox { Width = 340, Text = selection.RootPath };
             Button choose = Action("Ordner wählen", 135);
             Button discover = Action("Computer prüfen", 145);
             // After the dialog, the state is refreshed whether or not a folder was picked.
