@@ -559,7 +559,7 @@ namespace PriroDex.PublicInstaller
                     if (!ApplyLogin(login)) { accountStatus.Text = Error(login, "Anmeldung fehlgeschlagen."); return; }
                     // Cells are loaded before showing page 5, so the list and the preselection are
                     // ready when the page appears.
-                    await LoadAccountCells().ConfigureAwait(true);
+                    if (!await LoadAccountCells().ConfigureAwait(true)) return;
                     page = 5; ShowPage();
                 }
                 finally { Busy(false, ""); }
@@ -582,7 +582,7 @@ namespace PriroDex.PublicInstaller
                 if (!response.Ok) { status.Text = Error(response, "Bestätigung fehlgeschlagen."); return; }
                 InstallerUiResponse login = await Task.Run(() => ServerRegistrationClient.Login("https://api.habitat-network.example", selection.AccountEmail, selection.AccountPassword)).ConfigureAwait(true);
                 if (!ApplyLogin(login)) { status.Text = Error(login, "Automatische Anmeldung fehlgeschlagen."); return; }
-                await LoadAccountCells().ConfigureAwait(true);
+                if (!await LoadAccountCells().ConfigureAwait(true)) return;
                 page = 5; ShowPage();
             }
             finally { Busy(false, ""); }
@@ -668,11 +668,13 @@ namespace PriroDex.PublicInstaller
 
         /// <summary>
         /// Rebuilds the cell list from the server. Entries that are not dictionaries are skipped,
-        /// and decommissioned cells are never offered.
+        /// and decommissioned cells are never offered. A failed listing is shown and returns
+        /// false, so the wizard stays on its page instead of claiming the account has no cell.
         /// </summary>
-        private async Task LoadAccountCells()
+        private async Task<bool> LoadAccountCells()
         {
             InstallerUiResponse cells = await Task.Run(() => AccountRecoveryClient.ListCells("https://api.habitat-network.example", selection.AccountSessionToken)).ConfigureAwait(true);
+            if (cells == null || !cells.Ok) { status.Text = Error(cells, "Die Cells dieses Kontos konnten nicht geladen werden."); if (page == 3) accountStatus.Text = status.Text; return false; }
             knownCells.Items.Clear();
             if (cells != null && cells.Ok && cells.Data != null && cells.Data.ContainsKey("cells"))
             {
@@ -709,6 +711,7 @@ namespace PriroDex.PublicInstaller
             }
             // A name typed on the account form prefills the new-cell name.
             if (!string.IsNullOrWhiteSpace(selection.CellRequestedName)) newCellName.Text = selection.CellRequestedName;
+            return true;
         }
 
         /// <summary>
@@ -793,10 +796,10 @@ namespace PriroDex.PublicInstaller
             {
                 actionNew.Text = "Neue Cell in einem anderen Ordner installieren";
                 actionRepair.Text = "Reste sichern und Installation automatisch neu einrichten";
-                // For incomplete remains the repair option is preselected and means
-                // "reset-incomplete", which backs up remains and reinstalls rather than repairing
-                // in place.
-                actionRepair.Checked = true;
+                // For incomplete remains the repair option is preselected, unless the full reset is
+                // chosen, and means "reset-incomplete", which backs up remains and reinstalls rather
+                // than repairing in place.
+                if (!actionReset.Checked) actionRepair.Checked = true;
                 selection.InstallAction = actionReset.Checked ? "reset-all" : (actionRepair.Checked ? "reset-incomplete" : "new");
             }
             else

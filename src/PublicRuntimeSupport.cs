@@ -45,9 +45,9 @@ namespace PriroDex.PublicInstaller
                     response = Http.PostAsync(url, content).GetAwaiter().GetResult();
                     result = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                     // The body is read before the status check so a failing response's text can go
-                    // into the exception message.
+                    // into the exception message; the catch below appends it.
                     if (!response.IsSuccessStatusCode)
-                        throw new System.InvalidOperationException("HTTP " + (int)response.StatusCode + " " + response.ReasonPhrase + " " + result);
+                        throw new System.InvalidOperationException("HTTP " + (int)response.StatusCode + " " + response.ReasonPhrase);
                     return result;
                 }
                 catch (System.Exception ex)

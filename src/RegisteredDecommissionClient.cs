@@ -36,9 +36,9 @@ namespace PriroDex.PublicInstaller {
             result.DecommissionToken = ReadString(map, "decommissionToken");
             result.ServerReceipt = ReadString(map, "serverReceipt");
             if (!result.Ok) throw new InvalidOperationException("Online-Stilllegung wurde vom Server nicht bestätigt.");
-            // The server must echo the same cell ID, compared case-insensitively. A confirmation
-            // for any other cell aborts the full delete.
-            if (!string.Equals(result.CellId, selection.CellId, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Online-Stilllegung bestätigt eine andere Cell-ID.");
+            // The server must echo the trimmed cell ID that was sent, compared case-insensitively.
+            // A confirmation for any other cell aborts the full delete.
+            if (!string.Equals(result.CellId, selection.CellId.Trim(), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Online-Stilllegung bestätigt eine andere Cell-ID.");
             RequireValue(result.DecommissionToken, "Decommission-Token");
             RequireValue(result.ServerReceipt, "Server-Quittung");
             return result;

@@ -472,9 +472,9 @@ namespace PriroDex.PublicInstaller
             if (total > 0 && speed > 0.001 && received < total)
             {
                 // Example: 50 of 200 MiB received at 5 MiB/s leaves 150 / 5 = 30 s, shown as
-                // "00:30".
+                // "00:30". From one hour on the hours are shown too, as in "1:30:00".
                 double left = (total - received) / 1048576.0 / speed;
-                remaining = TimeSpan.FromSeconds(left).ToString("mm\\:ss", CultureInfo.InvariantCulture);
+                remaining = TimeSpan.FromSeconds(left).ToString(left >= 3600 ? "h\\:mm\\:ss" : "mm\\:ss", CultureInfo.InvariantCulture);
             }
             progress(String.Format(CultureInfo.InvariantCulture, "Download: {0:0.0}/{1:0.0} MiB ({2:0.0}%), {3:0.0} MiB/s, Restzeit ca. {4}", mibReceived, mibTotal, percent, speed, remaining));
         }

@@ -192,6 +192,10 @@ namespace PriroDex.PublicInstaller.Tests
             Assert.NotEqual(oldCell, newCell);
             Assert.Equal("decommissioned", StubServer.Cell(selection.AccountSessionToken, oldCell)["installation_status"]);
             Assert.Equal(newCell, InstallEngine.InspectExistingInstallation(selection).CellId);
+
+            // The server echoes the trimmed cell ID it was sent.
+            var padded = new InstallSelection { CellId = " " + newCell + " ", AccountSessionToken = selection.AccountSessionToken };
+            Assert.Equal(newCell, new RegisteredDecommissionClient().DecommissionBeforeFullDelete(padded, "").CellId);
         }
 
         [Fact]
