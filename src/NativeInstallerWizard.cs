@@ -676,7 +676,7 @@ namespace PriroDex.PublicInstaller
             InstallerUiResponse cells = await Task.Run(() => AccountRecoveryClient.ListCells("https://api.habitat-network.example", selection.AccountSessionToken)).ConfigureAwait(true);
             if (cells == null || !cells.Ok) { status.Text = Error(cells, "Die Cells dieses Kontos konnten nicht geladen werden."); if (page == 3) accountStatus.Text = status.Text; return false; }
             knownCells.Items.Clear();
-            if (cells != null && cells.Ok && cells.Data != null && cells.Data.ContainsKey("cells"))
+            if (cells.Data != null && cells.Data.ContainsKey("cells"))
             {
                 IEnumerable rawList = cells.Data["cells"] as IEnumerable;
                 if (rawList != null)
