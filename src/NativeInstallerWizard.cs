@@ -177,11 +177,11 @@ namespace PriroDex.PublicInstaller
         private void PopulateStepRail()
         {
             // Looks up the rail by the name set in BuildStepRail. That name must stay "StepRail".
-            FlowLayoutPanel rail = Controls.Find("StepRail", true)[0] as FlowLayoutPanel;
+            FlowLayoutPanel steps = Controls.Find("StepRail", true)[0] as FlowLayoutPanel;
             foreach (string step in InstallerFlowContract.NewInstallationSteps)
             {
                 Label label = new Label { Text = "○  " + InstallerFlowContract.Title(step), Width = 190, Height = 38, ForeColor = Color.FromArgb(151, 171, 188), Font = new Font("Segoe UI", 9.5f) };
-                stepLabels.Add(label); rail.Controls.Add(label);
+                stepLabels.Add(label); steps.Controls.Add(label);
             }
         }
 
@@ -212,12 +212,12 @@ namespace PriroDex.PublicInstaller
             verbund.Controls.Add(online); online.Location = new Point(18, 54);
             GroupBox lokal = Box("Nur lokal · in dieser Beta noch nicht verfügbar", "Der vollständig lokale Erststart wird erst freigegeben, wenn Download, Signaturprüfung und spätere Updates ohne Konto belastbar funktionieren.");
             lokal.Controls.Add(localOnly); localOnly.Location = new Point(18, 54);
-            Panel page = Wrap(Stack(980,
+            Panel panel = Wrap(Stack(980,
                 Paragraph("Wähle, wie diese Cell eingerichtet wird. Die Auswahl kann nicht heimlich geändert werden.", 58),
                 verbund, lokal));
             // Only the online mode is selectable, so this validator always stores "verbund".
-            page.Tag = new Func<bool>(() => { selection.Mode = "verbund"; return true; });
-            return Page("Betriebsart", page);
+            panel.Tag = new Func<bool>(() => { selection.Mode = "verbund"; return true; });
+            return Page("Betriebsart", panel);
         }
 
         private Control ExistingInstallMode()
@@ -243,14 +243,14 @@ namespace PriroDex.PublicInstaller
 
             CheckBox startup = Check("PriroDex mit Windows starten", 980); startup.Checked = true;
             CheckBox shortcuts = Check("Startmenü- und Desktop-Verknüpfungen erstellen", 980); shortcuts.Checked = true;
-            Panel page = Wrap(Stack(820,
+            Panel panel = Wrap(Stack(820,
                 Paragraph("Wähle hier einmalig den Installationsort. Falls dort bereits eine Cell vorhanden ist, zeigt der Installer automatisch nur die dafür sinnvollen Möglichkeiten.", 64),
                 Row(Field("Installationspfad"), existingPath, choose, discover), existingStatus,
                 actionNew, actionUpdate, actionRepair, actionReset,
                 startup, shortcuts));
             // Validator for the install-mode page. It is re-run on every Next, so folder checks
             // use the current disk state rather than the state when the page was shown.
-            page.Tag = new Func<bool>(() => {
+            panel.Tag = new Func<bool>(() => {
                 RefreshExistingInstallState();
                 // Choosing the cancel option closes the whole wizard. That radio is not added to
                 // the page, so this only triggers if it is checked elsewhere.
@@ -312,7 +312,7 @@ namespace PriroDex.PublicInstaller
             // Initial refresh, run after the action radios exist so their visibility matches the
             // default root.
             RefreshExistingInstallState();
-            return Page("Installationsmodus", page);
+            return Page("Installationsmodus", panel);
         }
 
         private Control Consent()
@@ -323,13 +323,13 @@ namespace PriroDex.PublicInstaller
             acceptBeta = Check("Ich habe verstanden, dass PriroDex experimentelle Beta-Software ist.");
             acceptAdult = Check("Ich bestätige, mindestens 18 Jahre alt zu sein.");
             communityConsent = Check("Ich möchte die freiwilligen Community-, Profil- und Nachrichtenfunktionen nutzen.");
-            Button terms2 = Action("Nutzungsbedingungen", 190); Button privacy = Action("Datenschutz", 150); Button capabilities = Action("Sensorhinweise", 160);
-            terms2.Click += (_, __) => ShowInformation("Beta-Nutzungsbedingungen", "PriroDex ist experimentelle Beta-Software. Sie darf nicht für medizinische, sicherheitskritische, lebenswichtige, behördliche oder wirtschaftlich wesentliche Aufgaben eingesetzt werden.");
+            Button termsButton = Action("Nutzungsbedingungen", 190); Button privacy = Action("Datenschutz", 150); Button capabilities = Action("Sensorhinweise", 160);
+            termsButton.Click += (_, __) => ShowInformation("Beta-Nutzungsbedingungen", "PriroDex ist experimentelle Beta-Software. Sie darf nicht für medizinische, sicherheitskritische, lebenswichtige, behördliche oder wirtschaftlich wesentliche Aufgaben eingesetzt werden.");
             privacy.Click += (_, __) => ShowInformation("Datenschutz", "Kontodaten werden ausschließlich über api.habitat-network.example verarbeitet. Lebensdaten, private Schlüssel und Sensorrohwerte werden nicht als Kontodaten übertragen.");
             capabilities.Click += (_, __) => ShowInformation("Wahrnehmungen und Kontrolle", "Zeit, Wetter, grober Standort und die technischen Eigenheiten dieses Geräts prägen den Anfang deiner Cell. Kamera und Mikrofon bleiben ausgeschaltet, bis du sie später ausdrücklich freigibst. Dabei entstehen keine Ton-, Foto- oder Videoaufnahmen: lokal abgeleitete Merkmale dürfen ihr lediglich helfen, Helligkeit, Nähe, Stimmen oder Geräuschlagen zu unterscheiden.");
             return Page("Beta, Datenschutz und Teilnahme", Stack(980,
                 Paragraph("Bitte lies die Hinweise. Die ersten drei Bestätigungen sind erforderlich; die Community-Teilnahme bleibt freiwillig.", 48), terms,
-                Row(terms2, privacy, capabilities), acceptTerms, acceptBeta, acceptAdult, communityConsent));
+                Row(termsButton, privacy, capabilities), acceptTerms, acceptBeta, acceptAdult, communityConsent));
         }
         private Control Account()
         {
@@ -440,9 +440,9 @@ namespace PriroDex.PublicInstaller
             resetIdentity = Input(340); resetCode = Input(180); resetCode.MaxLength = 8; resetPassword = Password(300); resetPassword2 = Password(300);
             Button request = Action("Reset-Code senden", 180); request.Click += async (_, __) => await RequestReset(request).ConfigureAwait(true);
             Button apply = Action("Neues Passwort speichern", 220); apply.Click += async (_, __) => await ApplyReset(apply).ConfigureAwait(true);
-            Button back = Action("Zur Anmeldung", 150); back.Click += (_, __) => ShowAccount(existingPanel, "Gib deine Zugangsdaten ein.");
+            Button backToLogin = Action("Zur Anmeldung", 150); backToLogin.Click += (_, __) => ShowAccount(existingPanel, "Gib deine Zugangsdaten ein.");
             return Wrap(Stack(820, Heading("Passwort zurücksetzen"), Paragraph("Der Reset-Code besteht aus 8 Ziffern und ist 30 Minuten gültig. Das neue Passwort muss mindestens 12 Zeichen haben.", 68),
-                Row(Field("E-Mail-Adresse *"), resetIdentity), Row(request), Row(Field("Reset-Code *"), resetCode), Row(Field("Neues Passwort *"), resetPassword), Row(Field("Bestätigung *"), resetPassword2), Row(apply, back)));
+                Row(Field("E-Mail-Adresse *"), resetIdentity), Row(request), Row(Field("Reset-Code *"), resetCode), Row(Field("Neues Passwort *"), resetPassword), Row(Field("Bestätigung *"), resetPassword2), Row(apply, backToLogin)));
         }
         private Control Confirmation()
         {
