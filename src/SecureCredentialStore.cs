@@ -98,9 +98,7 @@ namespace PriroDex.PublicInstaller
 
                 byte[] protectedBytes = File.ReadAllBytes(encPath);
                 byte[] entropy = Encoding.UTF8.GetBytes(Entropy);
-                byte[] plain;
-
-                plain = ProtectedData.Unprotect(protectedBytes, entropy, DataProtectionScope.CurrentUser);
+                byte[] plain = ProtectedData.Unprotect(protectedBytes, entropy, DataProtectionScope.CurrentUser);
                 string installationAccess = Encoding.UTF8.GetString(plain);
 
                 // Decrypted values shorter than 32 characters or containing the entropy text are
